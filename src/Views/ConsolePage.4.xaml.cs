@@ -13,16 +13,6 @@ namespace RalmeLia.Mobile.Views
         private System.Timers.Timer? _timer;
         private DateTime _monitorStart;
 
-        public ConsolePage()
-        {
-            InitializeComponent();
-            TxtHotfolder.Text = _svc.PastaSaida;
-            LstArquivos.ItemsSource = _svc.ResultadoLista;
-            LstArquivos.ItemTemplate = CriarTemplateArquivo();
-            // Sub 2.58: registra no NavigationGuard para avisar ao sair.
-            RalmeLia.Mobile.Services.NavigationGuard.Register(this);
-        }
-
         /// <summary>Template de item da lista: nome do arquivo e extensão.</summary>
         private static DataTemplate CriarTemplateArquivo()
         {
@@ -135,31 +125,24 @@ namespace RalmeLia.Mobile.Views
             catch { }
         }
 
-        protected override async void OnAppearing()
-        {
-            base.OnAppearing();
-            LstArquivos.ItemsSource = _svc.ResultadoLista;
-
-            // Sub 2.59: se o singleton já está processando (usuário saiu e voltou),
-            // reconecta ao timer existente e evita reiniciar o cronômetro.
-            if (_svc.IsProcessing)
-            {
-                IniciarTimerUI();
-                return;
-            }
-
-            await _svc.CarregarArquivosPastaAsync();
-        }
-
         // ── Monitoramento ──
 
-        protected override void OnDisappearing()
+        /// <summary>Liga o timer de 1s da UI enquanto o serviço processa.</summary>
+        private void IniciarTimerUI()
         {
-            base.OnDisappearing();
-            // Sub 2.58: só para o timer/cronômetro da UI (animação + tempo decorrido).
-            // O serviço singleton continua o trabalho em background (Tarefa B).
-            _timer?.Stop();
+            if (_monitorStart == DateTime.MinValue) _monitorStart = DateTime.Now;
+            if (_timer == null)
+            {
+                _timer = new System.Timers.Timer(1000);
+                _timer.Elapsed += Timer1s;
+            }
+            _timer.Start();
         }
+
+        /// <summary>Recarrega a lista de resultados da pasta de saída.</summary>
+        private void RefreshLists() => _ = _svc.CarregarArquivosPastaAsync();
+
+        private void AtualizarStatusUI(string status) => TxtStatus.Text = status;
 
         private void OnPaginaFoneCarregada(object s, EventArgs e)
         {
@@ -370,6 +353,7 @@ namespace RalmeLia.Mobile.Views
                     return;
                 }
 
+                IniciarTimerUI();
                 await _svc.ProcessarAsync(
                     caminhoEzman,
                     htOrigem,

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;   // Async/Task usado para chamadas ao serviço e atualização de estado
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using RalmeLia.Mobile.Services;
@@ -29,17 +31,43 @@ public partial class ConsolePage : ContentPage
     private ConnectionService.DesktopItem _selectedLayout;
     private ConnectionService.WindowItem  _selectedWindow;
 
+    private CancellationTokenSource? _hostPollCts;
+    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(3);
+    private List<string> _lastSelectedDesktopIds = new();
+    private List<string> _lastSelectedWindowIds = new();
+    private List<string> _lastSelectedWindows = new();
+
     public ConsolePage(ConnectionService conn)
     {
-        InitializeComponent();
+        InitializeComponent(); // Expande componentes XAML (controles referenciados)
         _conn = conn;
 
         // Itens ; permanece padrão
         InputsView.ItemsSource = _inputGroups;
         DesktopView.ItemsSource = _desktop;
         WindowsView.ItemsSource = _windows;
+        InputsView.GroupHeaderTemplate = new DataTemplate(LoadDataTemplate);
+        WindowsView.ItemTemplate = CreateWindowItemTemplate();
+        DesktopView.ItemTemplate = CriarTemplateArquivo();
 
         BuildTiles();
+
+        // Registra converter de recurso para uso nos bindings em XAML
+        if (Resources == null) Resources = new ResourceDictionary();
+        Resources["BoolToColor"] = new BoolToColorConverter();
+
+        // Sent without awaiting, so the constructor does not wait for it and its failure is
+        // not observed.
+        _ = _conn.SendAsync("python", string.Empty); // Envia um heartbeat 'python' para avisar a console
+
+        ConsoleShared.Attach(Log, () => LogPanel.Children.Clear());
+        ConsoleShared.OnInfo("Console opened");
+
+        TxtHotfolder.Text = _svc.PastaSaida;
+        LstArquivos.ItemsSource = _svc.ResultadoLista;
+        LstArquivos.ItemTemplate = CriarTemplateArquivo();
+        // Sub 2.58: registra no NavigationGuard para avisar ao sair.
+        RalmeLia.Mobile.Services.NavigationGuard.Register(this);
     }
 
     private async void OnOpenPreview(object sender, EventArgs e)
@@ -104,7 +132,7 @@ public partial class ConsolePage : ContentPage
         _conn.StatusMsg       += OnStatusMsg;
 
         // A new token is made on every appearance, because OnDisappearing cancels the previous one
-        // and drops it. The reader and the requests both stop when the page leaves.
+        // and drops it. The requests stop when the page leaves; the reader lives with the connection.
         _cts = new CancellationTokenSource();
         _conn.StartReader(_cts.Token);
 
@@ -122,11 +150,54 @@ public partial class ConsolePage : ContentPage
         {
             Log("[req inicial] " + ex.Message);
         }
+
+        // These tasks are started without awaiting, so their failures are not observed here
+        // and the page shows before loading completes.
+        _ = InitialLoadAsync(); // Polling e sincronização de seleção
+
+        // Ensure the controller host is running (clients should connect to it).
+        _ = ConsoleShared.StartHostAsync();
+        // Subscribe to raw line events so we can show incoming messages in the page
+        ConsoleShared.RawLineReceived += OnRawLineReceived;
+
+        LstArquivos.ItemsSource = _svc.ResultadoLista;
+
+        // Sub 2.59: se o singleton já está processando (usuário saiu e voltou),
+        // reconecta ao timer existente e evita reiniciar o cronômetro.
+        if (_svc.IsProcessing)
+        {
+            IniciarTimerUI();
+            return;
+        }
+
+        await _svc.CarregarArquivosPastaAsync();
     }
 
-    protected override void OnDisappearing()
+    private void OnRawLineReceived(string? text)
+    {
+        // Basic filter: show only certain command alongside all info messages
+        if (string.IsNullOrEmpty(text)) return;
+        // Only lines containing "cmd:4600" or "[INFO]" are shown; all other raw lines are
+        // dropped.
+        if (text.Contains("cmd:4600") || text.Contains("[INFO]"))
+        {
+            // Raw lines can arrive off the UI thread, so the log update is marshalled onto the
+            // main thread.
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                ConsoleShared.OnInfo(text);
+            });
+        }
+    }
+
+    protected override async void OnDisappearing()
     {
         base.OnDisappearing();
+        // Polling is cancelled before unsubscribing so no further refresh starts after the
+        // page has gone.
+        _hostPollCts?.Cancel();
+
+        ConsoleShared.RawLineReceived -= OnRawLineReceived;
 
         // Handlers are unsubscribed so that a page that is no longer shown doesn't keep receiving
         // events and writing to the UI.
@@ -137,20 +208,24 @@ public partial class ConsolePage : ContentPage
 
         try { _cts?.Cancel(); } catch { }
         _cts = null;
+
+        // Sub 2.58: só para o timer/cronômetro da UI (animação + tempo decorrido).
+        // O serviço singleton continua o trabalho em background (Tarefa B).
+        _timer?.Stop();
+
+        Shell.SetTabBarIsVisible(this, true); // Restaura visibilidade da TabBar ao sair
+        // The same message is sent when the page opens and when it closes; this await runs
+        // after the page is hidden and any failure is not caught here.
+        await _conn.SendAsync("python", string.Empty);
     }
 
     // -------------------------- BOTÕES DE AÇÃO ---------------------------
 
     private async void OnRefresh(object sender, EventArgs e)
     {
-        // If the page isn't active the token is null, and default gives a token that can never be
-        // cancelled.
-        var ct = _cts?.Token ?? default;
         try
         {
-            await _conn.RequestInputsAsync(ct);
-            await _conn.RequestDesktopAsync(ct);
-            await _conn.RequestWindowsAsync(ct);
+            await RefreshAsync();
             Log("↻ listas solicitadas");
         }
         catch (Exception ex)
@@ -159,10 +234,77 @@ public partial class ConsolePage : ContentPage
         }
     }
 
-    private void OnClearLog(object sender, EventArgs e)
+    // Pede de novo as três listas; elas voltam pelos eventos Received.
+    private async Task RefreshAsync()
     {
-        LogPanel.Children.Clear();
+        // If the page isn't active the token is null, and default gives a token that can never be
+        // cancelled.
+        var ct = _cts?.Token ?? default;
+        await _conn.RequestInputsAsync(ct);
+        await _conn.RequestDesktopAsync(ct);
+        await _conn.RequestWindowsAsync(ct);
     }
+
+    // Handler para limpar o painel de logs exibido na página
+    private void OnClearLog(object? sender, System.EventArgs e) => ConsoleShared.Clear();
+
+    // Polling e sincronização de seleção: pede as listas enquanto a página aparece e, a cada
+    // resposta, repõe modo, grid e as seleções guardadas no ConsoleService.
+    private async Task InitialLoadAsync()
+    {
+        _hostPollCts?.Cancel();
+        var poll = _hostPollCts = new CancellationTokenSource();
+
+        var s = await _svc.GetState();
+        _lastSelectedDesktopIds = s.SelectedDesktops;
+        _lastSelectedWindowIds = s.SelectedWindowObjs;
+        await ReloadAndSelectMode(0, 0);
+        await ReloadSelectedInputsAsync(true);
+
+        while (!poll.IsCancellationRequested)
+        {
+            try
+            {
+                await Task.Delay(PollInterval, poll.Token);
+                await RefreshAsync();
+            }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex) { Log("[polling] " + ex.Message); }
+        }
+    }
+
+    // Relê o modo guardado no ConsoleService; sem estado, (0,0) = 1×1 e (1,1) = 2×2.
+    private async Task ReloadAndSelectMode(int dh, int dv)
+    {
+        var s = await _svc.GetState();
+        _mode22 = (s?.SelectedMode ?? (dh > 0 || dv > 0 ? "2x2" : "1x1")) == "2x2";
+    }
+
+    // Põe de volta na página o que o usuário escolheu: o grid (comGrid) e os layouts/janelas.
+    private async Task ReloadSelectedInputsAsync(bool comGrid = false)
+    {
+        var s = await _svc.GetState();
+        if (comGrid && (s.Grid.H != _tilesH || s.Grid.V != _tilesV))
+        {
+            _tilesH = s.Grid.H;
+            _tilesV = s.Grid.V;
+            entH.Text = _tilesH.ToString();
+            entV.Text = _tilesV.ToString();
+            cvTiles.SelectedItems.Clear();
+            BuildTiles();
+        }
+
+        var layout = _desktop.FirstOrDefault(d => _lastSelectedDesktopIds.Contains(d.NomeArquivo));
+        if (layout != null && DesktopView.SelectedItem != layout)
+            DesktopView.SelectedItem = layout;
+
+        var janela = _windows.FirstOrDefault(w => _lastSelectedWindowIds.Contains(w.Handle.ToString()));
+        if (janela != null && WindowsView.SelectedItem != janela)
+            WindowsView.SelectedItem = janela;
+    }
+
+    private void ShowMessage(string title, string message, string cancel)
+        => _ = DisplayAlert(title, message, cancel);
 
     // ---------------------- EVENTOS DO SERVIDOR/TCP ---------------------
 
@@ -218,6 +360,7 @@ public partial class ConsolePage : ContentPage
         {
             _desktop.Clear();
             foreach (var it in items) _desktop.Add(it);
+            _ = ReloadSelectedInputsAsync();
         });
     }
 
@@ -227,6 +370,7 @@ public partial class ConsolePage : ContentPage
         {
             _windows.Clear();
             foreach (var it in items) _windows.Add(it);
+            _ = ReloadSelectedInputsAsync();
         });
     }
 
@@ -237,14 +381,51 @@ public partial class ConsolePage : ContentPage
             Log($"[selecionado] {_selectedInput.Nome} ({_selectedInput.Tipo})");
     }
 
-    private void OnDesktopSelected(object sender, SelectionChangedEventArgs e)
+    // Handler chamado quando a seleção muda em DesktopView
+    private async void OnDesktopSelected(object? sender, SelectionChangedEventArgs e)
     {
         _selectedLayout = e.CurrentSelection.FirstOrDefault() as ConnectionService.DesktopItem;
+
+        // A cleared selection yields no ids and returns early, so the previously selected
+        // desktops stay selected on the service side.
+        var items = e.CurrentSelection?.OfType<ConnectionService.DesktopItem>() ?? Enumerable.Empty<ConnectionService.DesktopItem>();
+        var ids = items.Select(w => w.NomeArquivo).Where(id => !string.IsNullOrWhiteSpace(id)).ToList();
+        if (ids.Count == 0) return;
+        try
+        {
+            // The ids are stored before the service call, so they are kept even if that call
+            // throws and the exception is swallowed below.
+            _lastSelectedDesktopIds = ids;
+            await _svc.SetSelDesktops(ids);
+            await ReloadSelectedInputsAsync();
+        }
+        catch { }
     }
 
-    private void OnWindowSelected(object sender, SelectionChangedEventArgs e)
+    // Handler chamado ao selecionar uma window na lista WindowsView
+    private async void OnWindowSelected(object? sender, SelectionChangedEventArgs e)
     {
         _selectedWindow = e.CurrentSelection.FirstOrDefault() as ConnectionService.WindowItem;
+
+        var items = e.CurrentSelection?.OfType<ConnectionService.WindowItem>() ?? Enumerable.Empty<ConnectionService.WindowItem>();
+        var ids = items.Select(w => w.Handle.ToString()).Where(id => !string.IsNullOrWhiteSpace(id)).ToList();
+        if (ids.Count == 0) return;
+        try
+        {
+            _lastSelectedWindowIds = ids;
+            await _svc.SetSelWindows(ids);
+
+            var s = await _svc.GetState();
+            // The stored window objects are replaced only when the state returns at least one,
+            // so an empty or missing list keeps the previous ones.
+            if (s?.SelectedWindowObjs is { Count: > 0 })
+            {
+                _lastSelectedWindows = s.SelectedWindowObjs;
+            }
+
+            await ReloadSelectedInputsAsync();
+        }
+        catch { }
     }
 
     // ----------------------- AÇÕES DE EXECUÇÃO/LAYOUT ------------------
@@ -255,6 +436,7 @@ public partial class ConsolePage : ContentPage
             await DisplayAlert("Execução", "Selecione um input primeiro.", "OK");
             return;
         }
+        if (string.IsNullOrWhiteSpace(_selectedInput.Nome)) { ShowMessage("Executar", "Input inválido.", "OK"); return; }
         if (cvTiles.SelectedItems.Count == 0)
         {
             await DisplayAlert("Execução", "Selecione ao menos uma tela.", "OK");
@@ -275,6 +457,9 @@ public partial class ConsolePage : ContentPage
                 await _conn.ExecInputAsync(_selectedInput.Nome, x, y, w, h, default);
                 Log($"→ EXEC_INPUT '{_selectedInput.Nome}' @ {w}x{h} ({x},{y})");
             }
+            await RefreshAsync();
+            await ReloadSelectedInputsAsync(true);
+            ShowMessage("Executar", "Executado.", "OK");
         }
         catch (Exception ex)
         {
@@ -294,6 +479,7 @@ public partial class ConsolePage : ContentPage
         {
             await _conn.ExecArquivoAsync(_selectedLayout.NomeArquivo, default);
             Log($"→ EXEC_ARQUIVO '{_selectedLayout.NomeArquivo}'");
+            ShowMessage("Layout", "Layout executado.", "OK");
         }
         catch (Exception ex)
         {
@@ -306,6 +492,14 @@ public partial class ConsolePage : ContentPage
     private void Log(string text)
     {
         LogPanel.Add(new Label { Text = text, FontSize = 13 });
+    }
+
+    // file:// (ou caminho absoluto) vira caminho local; outra URI (http, content...) não é local.
+    private static string? ResolveLocalPath(string extra)
+    {
+        if (Uri.TryCreate(extra.Trim(), UriKind.Absolute, out var uri))
+            return uri.IsFile ? uri.LocalPath : null;
+        return extra.Trim();
     }
 
     private static string MapTipo(string t)
@@ -351,16 +545,89 @@ public partial class ConsolePage : ContentPage
         cvTiles.ItemsSource = _tiles;
     }
 
-    private void OnApplyGridClicked(object s, EventArgs e)
+    // Aplica combinação horizontal×vertical de tiles a partir dos campos de texto
+    private async void OnApplyGridClicked(object? sender, System.EventArgs e)
     {
-        // Non-numeric values or values ≤ 0 are ignored, so the previous dimension stays in effect.
-        if (int.TryParse(entH.Text, out var h) && h > 0) _tilesH = h;
-        if (int.TryParse(entV.Text, out var v) && v > 0) _tilesV = v;
+        try
+        {
+            int h = 1, v = 1;                                   // Valores padrão caso parse falhe
 
-        // The selection is cleared before the rebuild, because the old TileVM instances are
-        // removed and their indices would no longer match the new grid.
-        cvTiles.SelectedItems.Clear();
-        BuildTiles();
+            // Prefer to read values from the visible Entry controls (named entH/entV in XAML).
+            var hSource = entH?.Text?.Trim();
+            var vSource = entV?.Text?.Trim();
+
+            Debug.WriteLine($"[Console] OnApplyGridClicked: hSource='{hSource}' vSource='{vSource}'");
+
+            if (string.IsNullOrWhiteSpace(hSource) || string.IsNullOrWhiteSpace(vSource))
+            {
+                ShowMessage("Grid inválido", "Preencha os campos horizontal e vertical.", "OK");
+                return;
+            }
+
+            // TryParse sets h to 0 when it fails, so the default of 1 above is never used once
+            // this line runs; every path that continues has a parsed value of at least 1.
+            if (!int.TryParse(hSource, out h) || h <= 0) { ShowMessage("Grid inválido", "Campo 'h' deve ser inteiro > 0", "OK"); return; }
+            if (!int.TryParse(vSource, out v) || v <= 0) { ShowMessage("Grid inválido", "Campo 'v' deve ser inteiro > 0", "OK"); return; }
+            // Both sides are capped at 64, so the largest grid sent is 64×64 = 4096 tiles.
+            if (h > 64 || v > 64) { ShowMessage("Grid inválido", "Máximo 64x64", "OK"); return; }
+
+            _tilesH = h;
+            _tilesV = v;
+
+            // The selection is cleared before the rebuild, because the old TileVM instances are
+            // removed and their indices would no longer match the new grid.
+            cvTiles.SelectedItems.Clear();
+            BuildTiles();
+
+            var ok = await _svc.SetResolution(h, v);            // Envia apenas o Grid
+            if (!ok) { ShowMessage("Ops", "Falha ao aplicar grid.", "OK"); return; }
+
+            // Atualiza estado e recarrega Inputs com destaque do Grid selecionado
+            await RefreshAsync();
+            FocusCvTiles();
+            await Task.Delay(120);
+            FocusCvTiles();
+            await ReloadSelectedInputsAsync(true);
+        }
+        catch (Exception ex)
+        {
+            ShowMessage("Erro", ex.Message, "OK");
+        }
+    }
+
+    // Handler chamado quando o usuário pressiona Enter em campos de inteiro
+    private async void OnIntEntryCompleted(object? sender, System.EventArgs e)
+    {
+        // Se o usuário pressionar Enter em H ou V: executa Aplicar somente se os dois campos estiverem válidos
+        var h = entH?.Text?.Trim();
+        var v = entV?.Text?.Trim();
+        if (string.IsNullOrWhiteSpace(h) || string.IsNullOrWhiteSpace(v)) return;
+        // Zero or negative numbers still pass this check and reach the apply handler, which
+        // rejects them with a message.
+        if (!int.TryParse(h, out _) || !int.TryParse(v, out _)) return;
+        // The apply handler is started without awaiting, so its validation messages and
+        // service calls run on their own; this handler only checks that both fields parse and
+        // leaves the range checks to it.
+        OnApplyGridClicked(sender, EventArgs.Empty);
+        await Task.Yield();
+    }
+
+    // Garante que o controle de Console da seção Inputs ganhe foco visível
+    private void FocusCvTiles()
+    {
+        try
+        {
+            cvTiles.Focus();                             // Traz para frente
+
+            // Only a non-empty IList is scrolled; a null, empty or non-list source leaves the
+            // focus call as the only effect.
+            if (cvTiles.ItemsSource is System.Collections.IList list && list.Count > 0)
+            {
+                var first = list[0]; // Primeiro input da seção Console
+                cvTiles.ScrollTo(first, position: ScrollToPosition.MakeVisible, animate: false);
+            }
+        }
+        catch { /* best-effort */ }
     }
 
     // Funções para adaptar plotagem no layout (Grid dinâmico)
@@ -384,6 +651,42 @@ public partial class ConsolePage : ContentPage
         return (x, y, W, H);
     }
 
-    private void OnMode11(object s, EventArgs e) => _mode22 = false;
-    private void OnMode22(object s, EventArgs e) => _mode22 = true;
+    // Evento disparado ao comutar para o modo 1×1
+    private async void OnMode11(object? sender, System.EventArgs e)
+    {
+        _mode22 = false;
+        btnMode11.IsEnabled = false;             // Desabilita botão para evitar múltiplos cliques
+        try
+        {
+            // The mode is set on the service first, then state is refreshed, then the
+            // selection is reloaded; reloading before the refresh would select against stale
+            // state.
+            await _svc.SetMode("1x1");          // Solicita ao serviço a mudança de modo para 1×1
+            await RefreshAsync();                // Atualiza listas/estado
+            await ReloadAndSelectMode(0, 0);     // Define grid 1×1 como selecionado
+        }
+        catch (Exception ex)
+        {
+            ShowMessage("Erro", ex.Message, "OK");
+        }
+        finally { btnMode11.IsEnabled = true; }
+    }
+
+    // Evento disparado ao comutar para o modo 2×2
+    private async void OnMode22(object? sender, System.EventArgs e)
+    {
+        _mode22 = true;
+        btnMode22.IsEnabled = false;             // Desabilita botão durante a operação
+        try
+        {
+            await _svc.SetMode("2x2");          // Solicita ao serviço a mudança de modo para 2×2
+            await RefreshAsync();                // Atualiza listas/estado
+            await ReloadAndSelectMode(1, 1);     // Define grid 2×2 como selecionado
+        }
+        catch (Exception ex)
+        {
+            ShowMessage("Erro", ex.Message, "OK");
+        }
+        finally { btnMode22.IsEnabled = true; }
+    }
 }
