@@ -279,7 +279,7 @@ namespace RalmeLia.Mobile.Views
                 {
                     string urlCompleta = caminhoEzman.Contains("http")
                         ? caminhoEzman
-                        : $"http://192.168.0.1/QX2/api/ezman/?{caminhoEzman}";
+                        : $"http://{Preferences.Get("Qx2Host", "192.168.0.1")}/QX2/api/ezman/?{caminhoEzman}";
 
                     // Each download gets its own GUID subfolder in the cache, so repeated
                     // downloads never share files.
@@ -363,6 +363,11 @@ namespace RalmeLia.Mobile.Views
                     htNOK,
                     null,
                     _svc.GpuSelecionada);
+
+                // O timer para sem a última leitura: mostra aqui o estado final do pedido.
+                LblDefeitos.Text = _svc.DefeitosDetectados.ToString();
+                LblResultado.Text = "Último: " + (_svc.ResultadoLog.LastOrDefault() ?? "—");
+                AtualizarStatusUI(_svc.PedidosPendentes == "0" ? "Concluído" : "Parado");
             }
             catch (Exception ex) { await DisplayAlert("Erro", ex.Message, "OK"); }
         }
