@@ -8,7 +8,8 @@ namespace RalmeLia.Mobile.Tests;
 
 /// <summary>
 /// Controladora mínima para os testes: ProtocolV2 em 127.0.0.1 (porta livre), login admin/1234,
-/// listas fixas, um PRINTSCREEN_BIN a cada PRINTSCREEN_START/REQ; guarda cada comando recebido.
+/// listas fixas, um PRINTSCREEN_BIN a cada PRINTSCREEN_START/REQ, STATUS "TIPO ok" aos outros
+/// comandos; guarda cada comando recebido.
 /// </summary>
 public sealed class FakeController : IDisposable
 {
@@ -19,8 +20,12 @@ public sealed class FakeController : IDisposable
     // Cabeçalho JPEG com SOF0 de 320x180: o bastante para o BitmapFactory do stub.
     public static readonly byte[] Jpeg = { 0xFF, 0xD8, 0xFF, 0xC0, 0x00, 0x0B, 0x08, 0x00, 0xB4, 0x01, 0x40, 0x01, 0x01, 0x11, 0x00, 0xFF, 0xD9 };
 
+    // Arquivo local do input "Foto" (Imagem), para a pré-visualização.
+    public static readonly string FotoPath = Path.Combine(Path.GetTempPath(), "ralmelia-foto.jpg");
+
     public FakeController()
     {
+        File.WriteAllBytes(FotoPath, Jpeg);
         _listener.Start();
         _ = Task.Run(async () =>
         {
@@ -59,7 +64,8 @@ public sealed class FakeController : IDisposable
                         {
                             new { nome = "Portal", tipo = "Web", extra = "http://portal", caminho = "" },
                             new { nome = "SCADA", tipo = "Aplicação", extra = "", caminho = "scada.exe" },
-                            new { nome = "Foto", tipo = "Imagem", extra = "foto.jpg", caminho = "" },
+                            new { nome = "Foto", tipo = "Imagem", extra = FotoPath, caminho = "" },
+                            new { nome = "Mapa", tipo = "Imagem", extra = "/nao/existe/mapa.jpg", caminho = "" },
                         });
                         break;
                     case "LISTADESKTOP_REQ":
@@ -74,6 +80,9 @@ public sealed class FakeController : IDisposable
                         break;
                     case "PRINTSCREEN_START" or "PRINTSCREEN_REQ":
                         await Send(ns, "PRINTSCREEN_BIN", new { w = 320, h = 180 }, Jpeg);
+                        break;
+                    default:
+                        await Send(ns, "STATUS", new { ok = true, msg = type + " ok" });
                         break;
                 }
             }
