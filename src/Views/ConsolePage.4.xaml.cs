@@ -367,6 +367,7 @@ namespace RalmeLia.Mobile.Views
                 // O timer para sem a última leitura: mostra aqui o estado final do pedido.
                 LblDefeitos.Text = _svc.DefeitosDetectados.ToString();
                 LblResultado.Text = "Último: " + (_svc.ResultadoLog.LastOrDefault() ?? "—");
+                TxtPedidosPend.Text = _svc.PedidosPendentes;
                 AtualizarStatusUI(_svc.PedidosPendentes == "0" ? "Concluído" : "Parado");
             }
             catch (Exception ex) { await DisplayAlert("Erro", ex.Message, "OK"); }
