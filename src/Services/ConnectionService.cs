@@ -43,9 +43,7 @@ public sealed class ConnectionService : IAsyncDisposable, IDisposable
     public void StartReader(CancellationToken externalCt)
     {
         if (_readerCts != null) return;
-        // O leitor vive com a conexão, não com a página: cancelado no meio de um frame ele
-        // dessincronizaria o stream, e a página seguinte o acharia ainda rodando.
-        _readerCts = new CancellationTokenSource();
+        _readerCts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
         var ct = _readerCts.Token;
 
         _ = Task.Run(async () =>
