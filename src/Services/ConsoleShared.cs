@@ -17,7 +17,7 @@ public static class ConsoleShared
     public static event Action<string?>? RawLineReceived;
 
     /// <summary>Porta do host (configuração "ConsoleHostPort").</summary>
-    public static int HostPort => Preferences.Get("ConsoleHostPort", 4600);
+    private static int HostPort => Preferences.Get("ConsoleHostPort", 4600);
 
     /// <summary>Liga o log da página aberta.</summary>
     public static void Attach(Action<string> log, Action clear) { _log = log; _clear = clear; }
