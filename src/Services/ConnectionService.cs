@@ -43,7 +43,9 @@ public sealed class ConnectionService : IAsyncDisposable, IDisposable
     public void StartReader(CancellationToken externalCt)
     {
         if (_readerCts != null) return;
-        _readerCts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
+        // O leitor vive com a conexão, não com a página: cancelado no meio de um frame ele
+        // dessincronizaria o stream, e a página seguinte o acharia ainda rodando.
+        _readerCts = new CancellationTokenSource();
         var ct = _readerCts.Token;
 
         _ = Task.Run(async () =>

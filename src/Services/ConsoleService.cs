@@ -178,12 +178,11 @@ public sealed class ConsoleService
     /// <summary>
     /// Processa, em ordem de nome, as imagens do pedido (pasta, ou um arquivo): legíveis vão para htOK
     /// (em subpasta do pedido se usarSubpastas), as demais para htNOK ("defeitos" dentro dela se for a
-    /// origem, para não realimentar o pedido). Para quando IsProcessing é desligado ou outro pedido começa.
+    /// origem, para não realimentar o pedido). Para quando IsProcessing é desligado.
     /// </summary>
     public async Task ProcessarAsync(string caminhoEzman, string htOrigem, string htSaida, bool usarSubpastas,
                                      string htOK, string htNOK, Action<string>? onLog, string? gpu)
     {
-        int exec = Interlocked.Increment(ref _execucao);
         IsProcessing = true;
         try
         {
@@ -203,8 +202,8 @@ public sealed class ConsoleService
             for (int i = 0; i < arquivos.Count; i++)
             {
                 await Task.Delay(AtrasoPorArquivoMs).ConfigureAwait(false);
-                while (Pausado && Ativo(exec)) await Task.Delay(100).ConfigureAwait(false);
-                if (!Ativo(exec)) break;
+                while (Pausado && IsProcessing) await Task.Delay(100).ConfigureAwait(false);
+                if (!IsProcessing) break;
 
                 string nome = Path.GetFileName(arquivos[i]);
                 bool bom = ImagemLegivel(arquivos[i]);
@@ -220,13 +219,9 @@ public sealed class ConsoleService
         }
         finally
         {
-            if (exec == Volatile.Read(ref _execucao)) IsProcessing = Pausado = false;
+            IsProcessing = Pausado = false;
         }
     }
-
-    private int _execucao; // cada ProcessarAsync tem um número: um novo pedido encerra o anterior
-
-    private bool Ativo(int exec) => IsProcessing && exec == Volatile.Read(ref _execucao);
 
     private static bool Suportado(string nome) =>
         Path.GetExtension(nome).ToLowerInvariant() is ".jpg" or ".jpeg" or ".tif" or ".tiff";

@@ -132,7 +132,7 @@ public partial class ConsolePage : ContentPage
         _conn.StatusMsg       += OnStatusMsg;
 
         // A new token is made on every appearance, because OnDisappearing cancels the previous one
-        // and drops it. The reader and the requests both stop when the page leaves.
+        // and drops it. The requests stop when the page leaves; the reader lives with the connection.
         _cts = new CancellationTokenSource();
         _conn.StartReader(_cts.Token);
 
