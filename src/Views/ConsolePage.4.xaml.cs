@@ -367,6 +367,7 @@ namespace RalmeLia.Mobile.Views
                 // O timer para sem a última leitura: mostra aqui o estado final do pedido.
                 LblDefeitos.Text = _svc.DefeitosDetectados.ToString();
                 LblResultado.Text = "Último: " + (_svc.ResultadoLog.LastOrDefault() ?? "—");
+                TxtPedidoAtual.Text = _svc.PedidoAtual.Length > 28 ? _svc.PedidoAtual[..25] + "…" : _svc.PedidoAtual;
                 TxtPedidosPend.Text = _svc.PedidosPendentes;
                 AtualizarStatusUI(_svc.PedidosPendentes == "0" ? "Concluído" : "Parado");
             }

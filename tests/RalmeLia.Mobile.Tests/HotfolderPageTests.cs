@@ -51,6 +51,7 @@ public class HotfolderPageTests
 
         Assert.Equal("▸ QX2 RGIP: 4 paginas  KB 0  KA 12  KM 0  Y 3  C 5  M 7", Text(app, "lblRgip"));
         Assert.Equal(("1", "Último: DEFEITO defeito.jpg"), (Text(app, "LblDefeitos"), Text(app, "LblResultado")));
+        Assert.StartsWith("KA12_", Text(app, "TxtPedidoAtual"));
         var origem = Path.Combine(app.Data, "app", "hotfolder", "origem");
         var job = Assert.Single(Directory.GetDirectories(origem, "KA12_*"));
         Assert.Equal(new[] { "_NOME=P1_QTD=4.txt", "a.jpg", "b.jpg", "defeito.jpg" }, Directory.GetFiles(job).Select(Path.GetFileName).Order());
