@@ -16,9 +16,9 @@ public partial class ConnectPage : ContentPage
     {
         try
         {
-            var host = hostEntry.Text?.Trim() ?? "127.0.0.1";
-            // Empty or non-numeric port text falls back to 5555.
-            var port = int.TryParse(portEntry.Text, out var p) ? p : 5555;
+            var host = string.IsNullOrWhiteSpace(hostEntry.Text) ? "127.0.0.1" : hostEntry.Text.Trim();
+            // Empty, non-numeric or non-positive port text (the "0" shown with nothing saved) falls back to 5555.
+            var port = int.TryParse(portEntry.Text, out var p) && p > 0 ? p : 5555;
             var user = userEntry.Text?.Trim() ?? "";
             var pass = passEntry.Text ?? "";
 
@@ -48,7 +48,8 @@ public partial class ConnectPage : ContentPage
     {
         base.OnAppearing();
         hostEntry.Text = Preferences.Get("LastHost", "");
-        // With nothing saved, the port shows "0" and host is empty, replacing the XAML defaults.
+        // With nothing saved, the port shows "0" and host is empty, replacing the XAML defaults;
+        // connecting then falls back to 127.0.0.1:5555.
         portEntry.Text = Preferences.Get("LastPort", 0).ToString();
         userEntry.Text = Preferences.Get("LastUser", "");
     }

@@ -14,11 +14,12 @@ public class HostLoginTests
             Assert.Equal("Conectar", app.Host.CurrentPage?.Title);
             app.Login(pass: "errada");
             Assert.Contains("senha errada", app.Answer());
-            app.Login(host: "");
+            app.Run("set portEntry 1", "click Conectar");
             Assert.StartsWith("[alert] Erro", app.Answer());
             Assert.Equal("Conectar", app.Host.CurrentPage?.Title);
 
-            app.OpenConsole();
+            app.Login(host: ""); // host vazio: 127.0.0.1
+            Assert.True(app.Host.WaitFor(() => app.Host.CurrentPage is Views.ConsolePage), string.Join("\n", app.Host.Lines));
             Assert.Contains("[page] Console (ConsolePage)", app.Host.Lines);
         }
 
