@@ -215,8 +215,8 @@ public partial class ConsolePage : ContentPage
 
         Shell.SetTabBarIsVisible(this, true); // Restaura visibilidade da TabBar ao sair
         // The same message is sent when the page opens and when it closes; this await runs
-        // after the page is hidden and any failure is not caught here.
-        await _conn.SendAsync("python", string.Empty);
+        // after the page is hidden, and a failure (connection down) is dropped.
+        try { await _conn.SendAsync("python", string.Empty); } catch { }
     }
 
     // -------------------------- BOTÕES DE AÇÃO ---------------------------
@@ -445,7 +445,8 @@ public partial class ConsolePage : ContentPage
 
         try
         {
-            foreach (TileVM t in cvTiles.SelectedItems)
+            // Uma cópia: a seleção pode mudar enquanto os envios são aguardados.
+            foreach (TileVM t in cvTiles.SelectedItems.ToList())
             {
                 // The mode is read for each tile at send time, so switching between 1×1 and 2×2
                 // applies to the next run without a rebuild.

@@ -52,8 +52,16 @@ public partial class WallPreviewPage : ContentPage
         InitializeComponent();
         _conn = conn;
 
-        btnStart.Clicked += async (_, __) => await StartAsync();
-        btnStop.Clicked += async (_, __) => await StopAsync();
+        btnStart.Clicked += async (_, __) =>
+        {
+            try { await StartAsync(); }
+            catch (Exception ex) { await DisplayAlert("Start", ex.Message, "OK"); }
+        };
+        btnStop.Clicked += async (_, __) =>
+        {
+            try { await StopAsync(); }
+            catch (Exception ex) { await DisplayAlert("Stop", ex.Message, "OK"); }
+        };
 
         btnSnap.Clicked += async (_, __) =>
         {
@@ -68,26 +76,28 @@ public partial class WallPreviewPage : ContentPage
             }
         };
 
-        _conn.PrintscreenReceived += OnPrintscreen;
-
         _statusHandler = msg => MainThread.BeginInvokeOnMainThread(() =>
         {
             lblLast.Text = $"last: STATUS {msg}";
         });
-        _conn.StatusMsg += _statusHandler;
     }
 
     protected override async void OnAppearing()
     {
         base.OnAppearing();
         _cts = new CancellationTokenSource();
+        // Assinados a cada aparição: OnDisappearing os remove.
+        _conn.PrintscreenReceived += OnPrintscreen;
+        _conn.StatusMsg += _statusHandler;
         // The reader must run before StartAsync so that frames and status replies are received.
         _conn.StartReader(_cts.Token);
 
-        // Setting the index fires OnAreaChanged, which can start the preview itself if _started is
-        // still false.
+        // Setting the index fires OnAreaChanged, which starts the preview itself if _started is
+        // still false; then it is not started again here.
         pkArea.SelectedIndex = 0;
-        await StartAsync();
+        if (_started) return;
+        try { await StartAsync(); }
+        catch (Exception ex) { await DisplayAlert("Start", ex.Message, "OK"); }
     }
 
     protected override async void OnDisappearing()
@@ -180,12 +190,14 @@ public partial class WallPreviewPage : ContentPage
             var bmp = BitmapFactory.DecodeByteArray(bytes, 0, bytes.Length);
             if (bmp == null) return;
 
-            // Swaps atomically so the previous bitmap is disposed only after the new one has
-            // replaced it.
+            // Swaps atomically; the previous bitmap is disposed on the main thread only after the
+            // new one has replaced it, so a frame still queued there is never disposed first.
             var old = Interlocked.Exchange(ref _currentBitmap, bmp);
-            MainThread.BeginInvokeOnMainThread(() => iv.SetImageBitmap(bmp));
-
-            try { old?.Dispose(); } catch { }
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                iv.SetImageBitmap(bmp);
+                try { old?.Dispose(); } catch { }
+            });
         }
     }
 
@@ -198,8 +210,15 @@ public partial class WallPreviewPage : ContentPage
         if (newText.Length <= oldTextLength) return;
 
         var added = newText.Substring(oldTextLength);
-        foreach (var ch in added)
-            await _conn.SendKeyAsync(ch.ToString(), _cts?.Token ?? CancellationToken.None);
+        try
+        {
+            foreach (var ch in added)
+                await _conn.SendKeyAsync(ch.ToString(), _cts?.Token ?? CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Teclas", ex.Message, "OK");
+        }
 
         // Clearing the field raises TextChanged again, with a shorter text, so it returns without
         // sending.
@@ -257,7 +276,10 @@ public partial class WallPreviewPage : ContentPage
     // Mapping uses the size of the last frame, not the bitmap on screen, which may still be the
     // previous one.
     var (ok, sx, sy) = MapTouchToScreen(tx, ty, viewW, viewH, _lastFrameW, _lastFrameH, _region);
-    if (!ok) { e.Handled = false; return; }
+    // Up or Cancel outside the picture still releases a held button, at the last position sent.
+    if (!ok && _dragging && action is (MotionEventActions.Up or MotionEventActions.Cancel))
+        (sx, sy) = (_lastSX, _lastSY);
+    else if (!ok) { e.Handled = false; return; }
 
     switch (action)
     {

@@ -112,20 +112,41 @@ public class ConsolePageTests
         app.Run("click Wall Preview");
         Assert.True(app.Host.WaitFor(() => app.Host.Lines.Any(l => l.StartsWith("[image]") && l.EndsWith("320x180"))), string.Join("\n", app.Host.Lines));
 
-        app.Run("touch down 180 100 360 203", "touch move 240 150", "touch up 240 150", "touch down 180 203");
+        // O último up cai na faixa fora da imagem e ainda solta o botão.
+        app.Run("touch down 180 100 360 203", "touch move 240 150", "touch up 240 150", "touch down 180 203", "touch down 180 100", "touch up 180 203");
         var mouse = app.Controller.Commands("MOUSE_CMD").Select(d => (d.GetProperty("button").GetString()!, d.GetProperty("x").GetInt32(), d.GetProperty("y").GetInt32()));
-        Assert.Equal(new[] { ("", 960, 532), ("downLeft", 960, 532), ("move", 1280, 799), ("upLeft", 1280, 799) }, mouse);
+        Assert.Equal(new[] { ("", 960, 532), ("downLeft", 960, 532), ("move", 1280, 799), ("upLeft", 1280, 799),
+                             ("", 960, 532), ("downLeft", 960, 532), ("upLeft", 960, 532) }, mouse);
 
         app.Run("set txtKeys ab");
         Assert.Equal(new[] { "a", "b" }, app.Controller.Commands("KEY_CMD").Select(d => d.GetProperty("key").GetString()));
         app.Run("pick pkArea 3");
         Assert.Equal(1920, Last(app, "PRINTSCREEN_SET").GetProperty("x").GetInt32());
 
+        // Outra página por cima e de volta: os quadros voltam a chegar.
+        int Quadros() => ((RalmeLia.Host.ImageHandler)app.View<Image>("imgPreview").Handler!).Frames;
+        int antes = Quadros();
+        app.Host.Invoke(() => app.Host.Window!.Navigation.PushModalAsync(new ContentPage()));
+        app.Run("back");
+        Assert.True(app.Host.WaitFor(() => Quadros() > antes), "sem quadros depois de voltar");
+
         app.Run("back");
         Assert.True(app.Host.WaitFor(() => Count(app, "PRINTSCREEN_STOP") > 0 && app.Host.CurrentPage?.Title == "Console"));
         app.Run("select DesktopView 0", "click Executar layout");
         app.Answer();
         Assert.True(app.Host.WaitFor(() => app.Show().Contains("STATUS: EXEC_ARQUIVO ok")), "o console não recebe mais");
+
+        // Conexão caída: Start, teclas, sair do console e abrir o preview dão alerta, sem derrubar o app.
+        app.Run("click Wall Preview");
+        app.Controller.Drop();
+        Assert.True(app.Host.WaitFor(() => app.Show().Contains("reader stopped")));
+        app.Run("click Start");
+        Assert.StartsWith("[alert] Start", app.Answer());
+        app.Run("set txtKeys c");
+        Assert.StartsWith("[alert] Teclas", app.Answer());
+        app.Run("back", "click Wall Preview");
+        Assert.StartsWith("[alert] Área", app.Answer());
+        Assert.DoesNotContain(app.Host.Lines, l => l.StartsWith("[erro]"));
     }
 
     [Fact]

@@ -14,6 +14,7 @@ namespace RalmeLia.Mobile.Tests;
 public sealed class FakeController : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly ConcurrentBag<TcpClient> _clients = new();
     public ConcurrentQueue<(string Type, JsonElement Data)> Received { get; } = new();
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
@@ -32,6 +33,7 @@ public sealed class FakeController : IDisposable
             while (true)
             {
                 var client = await _listener.AcceptTcpClientAsync();
+                _clients.Add(client);
                 _ = Task.Run(() => Serve(client.GetStream()));
             }
         });
@@ -103,6 +105,12 @@ public sealed class FakeController : IDisposable
             bin.CopyTo(frame, 8 + json.Length);
         }
         await ns.WriteAsync(frame);
+    }
+
+    /// <summary>Derruba as conexões abertas (RST), como uma rede que cai.</summary>
+    public void Drop()
+    {
+        foreach (var c in _clients) { c.Client.LingerState = new LingerOption(true, 0); c.Close(); }
     }
 
     public void Dispose() => _listener.Stop();
