@@ -45,8 +45,8 @@ public sealed class ConnectionService : IAsyncDisposable, IDisposable
         if (_readerCts != null) return;
         // O leitor vive com a conexão, não com a página: cancelado no meio de um frame ele
         // dessincronizaria o stream, e a página seguinte o acharia ainda rodando.
-        _readerCts = new CancellationTokenSource();
-        var ct = _readerCts.Token;
+        var cts = _readerCts = new CancellationTokenSource();
+        var ct = cts.Token;
 
         _ = Task.Run(async () =>
         {
@@ -130,7 +130,8 @@ public sealed class ConnectionService : IAsyncDisposable, IDisposable
             }
             finally
             {
-                StopReader();
+                // Só se ainda é o desta tarefa: um StartReader depois de StopReader já tem outro.
+                if (_readerCts == cts) StopReader();
             }
         }, ct);
     }

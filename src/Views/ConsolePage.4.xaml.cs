@@ -102,7 +102,9 @@ namespace RalmeLia.Mobile.Views
                 // NewTask is required when starting an activity from the application context
                 // instead of an activity.
                 intent.AddFlags(Android.Content.ActivityFlags.NewTask | Android.Content.ActivityFlags.GrantReadUriPermission);
-                Android.App.Application.Context.StartActivity(intent);
+                // Android 7+ recusa um file:// entregue a outro app (FileUriExposedException).
+                try { Android.App.Application.Context.StartActivity(intent); }
+                catch (Exception ex) { await DisplayAlert("Erro", ex.Message, "OK"); }
             }
             else
             {
@@ -270,7 +272,7 @@ namespace RalmeLia.Mobile.Views
                     return;
                 }
                 if (EntradaEzman.Text.StartsWith("\"") || EntradaEzman.Text.StartsWith("'"))
-                    EntradaEzman.Text = EntradaEzman.Text.Replace("\"", "").Trim();
+                    EntradaEzman.Text = EntradaEzman.Text.Replace(EntradaEzman.Text[..1], "").Trim();
 
                 string caminhoEzman = EntradaEzman.Text;
 
@@ -330,6 +332,7 @@ namespace RalmeLia.Mobile.Views
                     }
 
                     int qtdExtraidos = _svc.ExtrairZipParaHotfolder(zipPath, destFinal);
+                    try { Directory.Delete(tempDir, true); } catch { }
                     // From here on, processing uses the extracted folder instead of the typed
                     // text.
                     caminhoEzman = destFinal;
