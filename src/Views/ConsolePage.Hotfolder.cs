@@ -6,7 +6,7 @@ namespace RalmeLia.Mobile.Views
 {
     public partial class ConsolePage : ContentPage
     {
-        // Sub 2.59: o estado do QX2 View vai para o ConsoleService (singleton).
+        // O estado do QX2 View vai para o ConsoleService (singleton).
         // Cada página tem seu próprio Timer/Stopwatch — não compartilhado, para
         // que cada tela controle o ciclo de vida sem interferência cruzada.
         private readonly ConsoleService _svc = ConsoleService.Instance;
@@ -154,7 +154,7 @@ namespace RalmeLia.Mobile.Views
         }
 
         /// <summary>
-        /// Timer 1s: atualiza Praça Atual, Tempo e Posição lendo o ConsoleService
+        /// Timer 1s: atualiza Pedido Atual, Tempo e Posição lendo o ConsoleService
         /// (singleton) e Directory.GetFiles() na pasta de resultados.
         /// </summary>
         private void Timer1s(object? sender, System.Timers.ElapsedEventArgs e)
@@ -253,11 +253,11 @@ namespace RalmeLia.Mobile.Views
         {
             try
             {
-                // Sub 2.59: reset via ConsoleService — estado global a persiste mesmo fora da página
+                // Reset via ConsoleService — estado global a persiste mesmo fora da página
                 _svc.ResetarEstadoParaProcessamento();
                 _monitorStart = DateTime.Now;
 
-                // Sub 2.59: lê campos do estado singleton (mesmos nomes das propriedades da página)
+                // Lê campos do estado singleton (mesmos nomes das propriedades da página)
                 string htOrigem = _svc.PastaOrigem;
                 string htSaida = _svc.PastaSaida;
                 // Subfolders are used when the hotfolder text contains the platform separator,
@@ -381,7 +381,7 @@ namespace RalmeLia.Mobile.Views
         /// </summary>
         private void OnPausar(object? sender, EventArgs e)
         {
-            // Sub 2.59: reescrito para usar ConsoleService (sem PausarProcessamento() inexistente)
+            // Pausa e retomada pelo estado do ConsoleService
             if (_svc.Pausado)
             {
                 _svc.Pausado = false;
@@ -399,7 +399,7 @@ namespace RalmeLia.Mobile.Views
         /// </summary>
         private void OnStop(object sender, EventArgs e)
         {
-            // Sub 2.59: reescrito para usar ConsoleService (sem PararProcessamento() inexistente)
+            // Parada pelo estado do ConsoleService
             _svc.IsProcessing = false;
             _svc.Pausado = false;
             _timer?.Stop();

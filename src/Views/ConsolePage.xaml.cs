@@ -66,7 +66,7 @@ public partial class ConsolePage : ContentPage
         TxtHotfolder.Text = _svc.PastaSaida;
         LstArquivos.ItemsSource = _svc.ResultadoLista;
         LstArquivos.ItemTemplate = CriarTemplateArquivo();
-        // Sub 2.58: registra no NavigationGuard para avisar ao sair.
+        // Registra no NavigationGuard para avisar ao sair.
         RalmeLia.Mobile.Services.NavigationGuard.Register(this);
     }
 
@@ -162,7 +162,7 @@ public partial class ConsolePage : ContentPage
 
         LstArquivos.ItemsSource = _svc.ResultadoLista;
 
-        // Sub 2.59: se o singleton já está processando (usuário saiu e voltou),
+        // Se o singleton já está processando (usuário saiu e voltou),
         // reconecta ao timer existente e evita reiniciar o cronômetro.
         if (_svc.IsProcessing)
         {
@@ -209,8 +209,8 @@ public partial class ConsolePage : ContentPage
         try { _cts?.Cancel(); } catch { }
         _cts = null;
 
-        // Sub 2.58: só para o timer/cronômetro da UI (animação + tempo decorrido).
-        // O serviço singleton continua o trabalho em background (Tarefa B).
+        // Só para o timer/cronômetro da UI (animação + tempo decorrido).
+        // O serviço singleton continua o trabalho em background.
         _timer?.Stop();
 
         Shell.SetTabBarIsVisible(this, true); // Restaura visibilidade da TabBar ao sair
