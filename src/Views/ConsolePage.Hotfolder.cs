@@ -83,7 +83,7 @@ namespace RalmeLia.Mobile.Views
         }
 
         /// <summary>Abre explorador de arquivos na pasta de resultados.</summary>
-        private async void OnAbrirResultados2(object sender, EventArgs e)
+        private async void OnAbrirResultados(object sender, EventArgs e)
         {
             string pasta = _svc.PastaSaida;
 

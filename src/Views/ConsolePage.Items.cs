@@ -38,7 +38,7 @@ namespace RalmeLia.Mobile.Views
         public event PropertyChangedEventHandler? PropertyChanged;
         public TileVM(int index, string label) { Index = index; Label = label; }
     }
-    private async void OnOpenSelectedImageClicked(object? sender, EventArgs e)
+    private async void OnOpenWallPreviewClicked(object? sender, EventArgs e)
 {
     // Any exception from Cancel, such as on an already disposed source, is swallowed so the
     // preview page still opens.
