@@ -67,7 +67,7 @@ public partial class ConsolePage : ContentPage
         LstArquivos.ItemsSource = _svc.ResultadoLista;
         LstArquivos.ItemTemplate = CriarTemplateArquivo();
         // Registra no NavigationGuard para avisar ao sair.
-        RalmeLia.Mobile.Services.NavigationGuard.Register(this);
+        NavigationGuard.Register(this);
     }
 
     private async void OnOpenPreview(object sender, EventArgs e)
@@ -648,8 +648,7 @@ public partial class ConsolePage : ContentPage
         // The block is two tiles wide and two tall starting at the chosen tile: tile 0 on a 2×2
         // grid gives (0,0,3840,2160). It is not clipped to the grid, so a tile in the last column
         // or row yields a block that reaches past the grid's edge.
-        int W = 3840; int H = 2160;
-        return (x, y, W, H);
+        return (x, y, 2 * TileW, 2 * TileH);
     }
 
     // Evento disparado ao comutar para o modo 1×1
