@@ -97,7 +97,7 @@ public sealed class ConnectionService : IAsyncDisposable, IDisposable
                                 var list = new List<WindowItem>();
                                 foreach (var j in env.Data.EnumerateArray())
                                     list.Add(new WindowItem(
-                                        GetS(j, "titulo"),
+                                        Get(j, "titulo"),
                                         GetI(j, "x"), GetI(j, "y"), GetI(j, "w"), GetI(j, "h"),
                                         GetL(j, "handle")
                                     ));
@@ -175,7 +175,6 @@ public sealed class ConnectionService : IAsyncDisposable, IDisposable
     // ---------- util ----------
     private static string Get(JsonElement e, string k) =>
         e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "") : "";
-    private static string GetS(JsonElement e, string k) => Get(e, k);
     private static int GetI(JsonElement e, string k) =>
         e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
     private static long GetL(JsonElement e, string k) =>

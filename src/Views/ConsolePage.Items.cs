@@ -45,7 +45,7 @@ namespace RalmeLia.Mobile.Views
     try { _cts?.Cancel(); } catch { }
     await Navigation.PushAsync(new WallPreviewPage(_conn));
 }
-    private object LoadDataTemplate()
+    private object CreateGroupHeader()
     {
         // <Grid Padding="8,6">
         var grid = new Grid { Padding = new Thickness(8, 6) };

@@ -46,7 +46,7 @@ public partial class ConsolePage : ContentPage
         InputsView.ItemsSource = _inputGroups;
         DesktopView.ItemsSource = _desktop;
         WindowsView.ItemsSource = _windows;
-        InputsView.GroupHeaderTemplate = new DataTemplate(LoadDataTemplate);
+        InputsView.GroupHeaderTemplate = new DataTemplate(CreateGroupHeader);
         WindowsView.ItemTemplate = CreateWindowItemTemplate();
         DesktopView.ItemTemplate = CriarTemplateArquivo();
 
