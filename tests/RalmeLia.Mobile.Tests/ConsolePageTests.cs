@@ -9,7 +9,12 @@ public class ConsolePageTests
 {
     private static int Count(AppSession app, string type) => app.Controller.Commands(type).Count();
 
-    private static JsonElement Last(AppSession app, string type) => app.Controller.Commands(type).Last();
+    /// <summary>Os comandos do tipo, esperando chegarem ao menos n: o app não espera a controladora recebê-los.</summary>
+    private static List<JsonElement> Sent(AppSession app, string type, int n = 1)
+    {
+        Assert.True(app.Host.WaitFor(() => Count(app, type) >= n), $"menos de {n} {type}");
+        return app.Controller.Commands(type).ToList();
+    }
 
     [Fact]
     public void ListasAgrupadasLogAtualizarELimpar()
@@ -48,14 +53,14 @@ public class ConsolePageTests
         Assert.Contains("Selecione um input primeiro.", app.Answer());
         app.Run("click 2×2", "select InputsView 0", "select cvTiles 4 0", "click Executar input");
         Assert.Contains("Executado.", app.Answer());
-        var rects = app.Controller.Commands("EXEC_INPUT").Select(d => (d.GetProperty("nome").GetString()!, d.GetProperty("x").GetInt32(),
+        var rects = Sent(app, "EXEC_INPUT", 2).Select(d => (d.GetProperty("nome").GetString()!, d.GetProperty("x").GetInt32(),
             d.GetProperty("y").GetInt32(), d.GetProperty("w").GetInt32(), d.GetProperty("h").GetInt32()));
         Assert.Equal(new[] { ("SCADA", 1920, 1080, 3840, 2160), ("SCADA", 0, 0, 3840, 2160) }, rects);
 
         app.Run("click 1×1", "select cvTiles 5", "click Executar input");
         app.Answer();
-        Assert.Equal((3840, 1080, 1920), (Last(app, "EXEC_INPUT").GetProperty("x").GetInt32(), Last(app, "EXEC_INPUT").GetProperty("y").GetInt32(),
-            Last(app, "EXEC_INPUT").GetProperty("w").GetInt32()));
+        var ultimo = Sent(app, "EXEC_INPUT", 3)[^1];
+        Assert.Equal((3840, 1080, 1920), (ultimo.GetProperty("x").GetInt32(), ultimo.GetProperty("y").GetInt32(), ultimo.GetProperty("w").GetInt32()));
     }
 
     [Fact]
@@ -79,10 +84,11 @@ public class ConsolePageTests
         Assert.Equal("3", novo.View<Entry>("entH").Text);
         novo.Run("click Executar layout");
         Assert.Contains("Layout executado.", novo.Answer());
-        Assert.Equal("Noite", Last(novo, "EXEC_ARQUIVO").GetProperty("nome").GetString());
+        Assert.Equal("Noite", Sent(novo, "EXEC_ARQUIVO")[^1].GetProperty("nome").GetString());
         novo.Run("select InputsView 1", "select cvTiles 2", "click Executar input");
         novo.Answer();
-        Assert.Equal((3840, 3840), (Last(novo, "EXEC_INPUT").GetProperty("x").GetInt32(), Last(novo, "EXEC_INPUT").GetProperty("w").GetInt32()));
+        var exec = Sent(novo, "EXEC_INPUT")[^1];
+        Assert.Equal((3840, 3840), (exec.GetProperty("x").GetInt32(), exec.GetProperty("w").GetInt32()));
     }
 
     [Fact]
@@ -114,14 +120,15 @@ public class ConsolePageTests
 
         // O último up cai na faixa fora da imagem e ainda solta o botão.
         app.Run("touch down 180 100 360 203", "touch move 240 150", "touch up 240 150", "touch down 180 203", "touch down 180 100", "touch up 180 203");
-        var mouse = app.Controller.Commands("MOUSE_CMD").Select(d => (d.GetProperty("button").GetString()!, d.GetProperty("x").GetInt32(), d.GetProperty("y").GetInt32()));
+        var mouse = Sent(app, "MOUSE_CMD", 7).Select(d => (d.GetProperty("button").GetString()!, d.GetProperty("x").GetInt32(), d.GetProperty("y").GetInt32()));
         Assert.Equal(new[] { ("", 960, 532), ("downLeft", 960, 532), ("move", 1280, 799), ("upLeft", 1280, 799),
                              ("", 960, 532), ("downLeft", 960, 532), ("upLeft", 960, 532) }, mouse);
 
         app.Run("set txtKeys ab");
-        Assert.Equal(new[] { "a", "b" }, app.Controller.Commands("KEY_CMD").Select(d => d.GetProperty("key").GetString()));
+        Assert.Equal(new[] { "a", "b" }, Sent(app, "KEY_CMD", 2).Select(d => d.GetProperty("key").GetString()));
+        int sets = Count(app, "PRINTSCREEN_SET");
         app.Run("pick pkArea 3");
-        Assert.Equal(1920, Last(app, "PRINTSCREEN_SET").GetProperty("x").GetInt32());
+        Assert.Equal(1920, Sent(app, "PRINTSCREEN_SET", sets + 1)[^1].GetProperty("x").GetInt32());
 
         // Outra página por cima e de volta: os quadros voltam a chegar.
         int Quadros() => ((RalmeLia.Host.ImageHandler)app.View<Image>("imgPreview").Handler!).Frames;
