@@ -87,7 +87,6 @@ public partial class ConsolePage : ContentPage
                 return;
             }
 
-            // >>> AQUI É A REGIÃO DO LOG <<<
             var exists = File.Exists(path);
             Log($"… tentativa de abrir: {path} | existe? {exists}");
 
